@@ -101,7 +101,7 @@ namespace SYNOVEX.Tests
             Assert.Equal(Enumerable.Repeat((byte)0xff, 16), At(image, 0x10, 16));
             Assert.Equal(new byte[] { 0xff, 0xff, 0xff, 0x90 }, At(image, 0x30c, 4));
             Assert.Equal(new byte[] { 12, 0xff, 3, 0xff, 4, 0x26, 0x20, 0xff }, At(image, 0x310, 8));
-            Assert.Equal(Image(0).Skip(0x320).Take(16), At(image, 0x320, 16));
+            Assert.Equal(At(Image(0), 0x320, 16), At(image, 0x320, 16));
             Assert.Equal(new byte[] { 0x02, 0 }, At(image, 0x330, 2));
         }
 
