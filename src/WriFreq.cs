@@ -286,15 +286,15 @@ namespace SYNOVEX
                             // bytes at offsets 4–11.
                             if (this.sP.BytesToRead >= 12)
                             {
-                                this.timer.Stop();
-                                this.timesOfRetry = 0;
-                                this.timeForRetry = 5;
                                 this.sP.Read(this.bufForData, 0, this.sP.BytesToRead);
                                 // If the echoed address does not match, the data is consumed and
                                 // ignored and nothing is acknowledged. The step waits until the
                                 // timer expires.
                                 if (this.bufForData[1] == buffer[1] && this.bufForData[2] == buffer[2])
                                 {
+                                    this.timer.Stop();
+                                    this.timesOfRetry = 0;
+                                    this.timeForRetry = 5;
                                     // Channel memory: each channel takes 16 bytes. Frequencies sit
                                     // in the block with address bit 3 clear, tones and options in
                                     // the next block with bit 3 set. Example: 0x20 and 0x28 both
@@ -472,12 +472,12 @@ namespace SYNOVEX
                         case STATE.ReadStep3:
                             if (this.sP.BytesToRead >= 1)
                             {
-                                this.timer.Stop();
-                                this.timesOfRetry = 0;
-                                this.timeForRetry = 5;
                                 this.sP.Read(this.bufForData, 0, this.sP.BytesToRead);
                                 if (this.bufForData[0] == 6)
                                 {
+                                    this.timer.Stop();
+                                    this.timesOfRetry = 0;
+                                    this.timeForRetry = 5;
                                     if (this.eepAddr < 0x348)
                                     {
                                         // After 0x318 the next read is 0x330, so 0x320 and 0x328

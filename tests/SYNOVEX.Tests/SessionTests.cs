@@ -1,9 +1,12 @@
 namespace SYNOVEX.Tests
 {
     using System;
+    using System.Diagnostics;
     using System.IO;
     using System.IO.Ports;
     using System.Linq;
+    using System.Threading;
+    using System.Threading.Tasks;
     using Xunit;
 
     /// <summary>
@@ -134,6 +137,49 @@ namespace SYNOVEX.Tests
         {
             // A new pseudo-terminal whose other end nobody opens.
             Assert.Equal(WRIFREQ_RESULT.FAILURE, new WriFreq(Port("/dev/ptmx"), "").DoIt());
+        }
+
+        [Theory]
+        [InlineData(0x08, 0x06)] // a block of another address, which the program leaves unacknowledged
+        [InlineData(0x00, 0x15)] // the block asked for, then 0x15 for the program's acknowledgement
+        public async Task ReadFailsWhenTheRadioAnswersOutOfStep(byte echoedAddress, byte answerToAck)
+        {
+            // A radio of the test's own on a new pseudo-terminal pair: it takes the handshake and
+            // the first read request, then gives the answers above.
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(dir);
+            Process pair = Process.Start("socat", $"pty,raw,echo=0,link={dir}/radio pty,raw,echo=0,link={dir}/port");
+            while (!File.Exists(dir + "/radio") || !File.Exists(dir + "/port"))
+            {
+                Thread.Sleep(100);
+            }
+            using (SerialPort radio = Port(dir + "/radio"))
+            {
+                _ = Task.Run(() =>
+                {
+                    Answer(radio, 8, 0x06);
+                    Answer(radio, 1, 0x53, 0x48, 0x58, 0x2d, 0x33, 0x35, 0x31, 0x30);
+                    Answer(radio, 1, 0x06);
+                    Answer(radio, 6, 0x53);
+                    Answer(radio, 4, 0x52, 0, echoedAddress, 8, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff);
+                    Answer(radio, 1, answerToAck);
+                });
+                Task<WRIFREQ_RESULT> session = Task.Run(() => new WriFreq(Port(dir + "/port"), "").DoIt());
+                Assert.Same(session, await Task.WhenAny(session, Task.Delay(TimeSpan.FromSeconds(10))));
+                Assert.Equal(WRIFREQ_RESULT.FAILURE, await session);
+            }
+            pair.Kill();
+            Directory.Delete(dir, true);
+        }
+
+        private static void Answer(SerialPort radio, int count, params byte[] answer)
+        {
+            while (radio.BytesToRead < count)
+            {
+                Thread.Sleep(10);
+            }
+            radio.Read(new byte[count], 0, count);
+            radio.Write(answer, 0, answer.Length);
         }
 
         [Theory]
