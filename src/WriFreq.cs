@@ -514,7 +514,6 @@ namespace SYNOVEX
                 {
                     // On timeout the state is kept, so the pending request is not resent; the step
                     // simply waits again.
-                    this.timesOfRetry = (byte)(this.timesOfRetry + 1);
                     this.timeForRetry = 5;
                     this.flagRetry = false;
                 }
