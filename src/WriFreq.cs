@@ -507,6 +507,7 @@ namespace SYNOVEX
                 }
                 else if (this.timesOfRetry >= 5)
                 {
+                    this.timer.Stop();
                     this.flagTransmitting = false;
                     return false;
                 }
@@ -813,6 +814,7 @@ namespace SYNOVEX
                 }
                 else if (this.timesOfRetry >= 5)
                 {
+                    this.timer.Stop();
                     this.flagTransmitting = false;
                     return false;
                 }
