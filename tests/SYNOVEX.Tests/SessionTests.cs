@@ -149,27 +149,33 @@ namespace SYNOVEX.Tests
             string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             Directory.CreateDirectory(dir);
             Process pair = Process.Start("socat", $"pty,raw,echo=0,link={dir}/radio pty,raw,echo=0,link={dir}/port");
-            while (!File.Exists(dir + "/radio") || !File.Exists(dir + "/port"))
+            try
             {
-                Thread.Sleep(100);
-            }
-            using (SerialPort radio = Port(dir + "/radio"))
-            {
-                _ = Task.Run(() =>
+                while (!File.Exists(dir + "/radio") || !File.Exists(dir + "/port"))
                 {
-                    Answer(radio, 8, 0x06);
-                    Answer(radio, 1, 0x53, 0x48, 0x58, 0x2d, 0x33, 0x35, 0x31, 0x30);
-                    Answer(radio, 1, 0x06);
-                    Answer(radio, 6, 0x53);
-                    Answer(radio, 4, 0x52, 0, echoedAddress, 8, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff);
-                    Answer(radio, 1, answerToAck);
-                });
-                Task<WRIFREQ_RESULT> session = Task.Run(() => new WriFreq(Port(dir + "/port"), "").DoIt());
-                Assert.Same(session, await Task.WhenAny(session, Task.Delay(TimeSpan.FromSeconds(10))));
-                Assert.Equal(WRIFREQ_RESULT.FAILURE, await session);
+                    Thread.Sleep(100);
+                }
+                using (SerialPort radio = Port(dir + "/radio"))
+                {
+                    _ = Task.Run(() =>
+                    {
+                        Answer(radio, 8, 0x06);
+                        Answer(radio, 1, 0x53, 0x48, 0x58, 0x2d, 0x33, 0x35, 0x31, 0x30);
+                        Answer(radio, 1, 0x06);
+                        Answer(radio, 6, 0x53);
+                        Answer(radio, 4, 0x52, 0, echoedAddress, 8, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff);
+                        Answer(radio, 1, answerToAck);
+                    });
+                    Task<WRIFREQ_RESULT> session = Task.Run(() => new WriFreq(Port(dir + "/port"), "").DoIt());
+                    Assert.Same(session, await Task.WhenAny(session, Task.Delay(TimeSpan.FromSeconds(10))));
+                    Assert.Equal(WRIFREQ_RESULT.FAILURE, await session);
+                }
             }
-            pair.Kill();
-            Directory.Delete(dir, true);
+            finally
+            {
+                pair.Kill();
+                Directory.Delete(dir, true);
+            }
         }
 
         private static void Answer(SerialPort radio, int count, params byte[] answer)
