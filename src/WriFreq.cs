@@ -195,9 +195,9 @@ namespace SYNOVEX
                                     }
                                     Encoding aSCII = Encoding.ASCII;
                                     byte[] bytes = aSCII.GetBytes(this.oldPwd);
-                                    for (int j = 0; j < bytes.Length; j++)
+                                    for (int i = 0; i < bytes.Length; i++)
                                     {
-                                        this.bufForData[j] = bytes[j];
+                                        this.bufForData[i] = bytes[i];
                                     }
                                     this.sP.Write(this.bufForData, 0, 6);
                                     this.state = STATE.HandShakeStep7;
@@ -267,7 +267,7 @@ namespace SYNOVEX
         {
             // Read request: command byte, address high, address low, length 8. Bytes 1 and 2 are
             // rewritten for each block.
-            byte[] buffer = new byte[] { 0x52, 0, 0, 8 };
+            byte[] request = new byte[] { 0x52, 0, 0, 8 };
 
             while (this.flagTransmitting)
             {
@@ -276,7 +276,7 @@ namespace SYNOVEX
                     switch (this.state)
                     {
                         case STATE.ReadStep1:
-                            this.sP.Write(buffer, 0, 4);
+                            this.sP.Write(request, 0, 4);
                             this.state = STATE.ReadStep2;
                             this.timer.Start();
                             break;
@@ -290,7 +290,7 @@ namespace SYNOVEX
                                 // If the echoed address does not match, the data is consumed and
                                 // ignored and nothing is acknowledged. The step waits until the
                                 // timer expires.
-                                if (this.bufForData[1] == buffer[1] && this.bufForData[2] == buffer[2])
+                                if (this.bufForData[1] == request[1] && this.bufForData[2] == request[2])
                                 {
                                     this.timer.Stop();
                                     this.timesOfRetry = 0;
@@ -306,27 +306,27 @@ namespace SYNOVEX
                                             // Tone words are little-endian: low byte first, then
                                             // the high byte. Bit 0x20 of the high byte picks DCS
                                             // over CTCSS.
-                                            byte[] dat = new byte[]
+                                            byte[] decoderTone = new byte[]
                                             {
                                                 this.bufForData[4],
                                                 this.bufForData[5]
                                             };
-                                            byte[] numArray3 = new byte[] { this.bufForData[6], this.bufForData[7] };
-                                            if (this.GetTypeOfSubaudio_HexToStr(dat[1]) == SUBAUDIO_TYPE.CTCSS)
+                                            byte[] encoderTone = new byte[] { this.bufForData[6], this.bufForData[7] };
+                                            if (this.GetTypeOfSubaudio_HexToStr(decoderTone[1]) == SUBAUDIO_TYPE.CTCSS)
                                             {
-                                                this.BufForAppData.ChannelInfos[this.numOfChannel].Cts_dcs_decoder = this.CaculateCTCSS_HexToStr(dat);
+                                                this.BufForAppData.ChannelInfos[this.numOfChannel].Cts_dcs_decoder = this.CaculateCTCSS_HexToStr(decoderTone);
                                             }
                                             else
                                             {
-                                                this.BufForAppData.ChannelInfos[this.numOfChannel].Cts_dcs_decoder = this.CaculateCDCSS_HexToStr(dat);
+                                                this.BufForAppData.ChannelInfos[this.numOfChannel].Cts_dcs_decoder = this.CaculateCDCSS_HexToStr(decoderTone);
                                             }
-                                            if (this.GetTypeOfSubaudio_HexToStr(numArray3[1]) == SUBAUDIO_TYPE.CTCSS)
+                                            if (this.GetTypeOfSubaudio_HexToStr(encoderTone[1]) == SUBAUDIO_TYPE.CTCSS)
                                             {
-                                                this.BufForAppData.ChannelInfos[this.numOfChannel].Cts_dcs_encoder = this.CaculateCTCSS_HexToStr(numArray3);
+                                                this.BufForAppData.ChannelInfos[this.numOfChannel].Cts_dcs_encoder = this.CaculateCTCSS_HexToStr(encoderTone);
                                             }
                                             else
                                             {
-                                                this.BufForAppData.ChannelInfos[this.numOfChannel].Cts_dcs_encoder = this.CaculateCDCSS_HexToStr(numArray3);
+                                                this.BufForAppData.ChannelInfos[this.numOfChannel].Cts_dcs_encoder = this.CaculateCDCSS_HexToStr(encoderTone);
                                             }
                                             // Option bits, matched by CaculateChannelCFG_StrToHex.
                                             // Byte 8 holds compand (0x40), busy lock (0x30) and
@@ -417,15 +417,15 @@ namespace SYNOVEX
                                     }
                                     else if (this.eepAddr == 0x338)
                                     {
-                                        for (int j = 0; j < 0x23; j++)
+                                        for (int i = 0; i < 0x23; i++)
                                         {
-                                            if ((this.bufForData[(j / 8) + 4] & (((int)1) << (j % 8))) == (((int)1) << (j % 8)))
+                                            if ((this.bufForData[(i / 8) + 4] & (((int)1) << (i % 8))) == (((int)1) << (i % 8)))
                                             {
-                                                this.BufForAppData.ChannelInfos[j + 0x40].ScanAdd = 1;
+                                                this.BufForAppData.ChannelInfos[i + 0x40].ScanAdd = 1;
                                             }
                                             else
                                             {
-                                                this.BufForAppData.ChannelInfos[j + 0x40].ScanAdd = 0;
+                                                this.BufForAppData.ChannelInfos[i + 0x40].ScanAdd = 0;
                                             }
                                         }
                                     }
@@ -433,29 +433,29 @@ namespace SYNOVEX
                                     {
                                         // The scramble-switch bitmaps use the same layout as the
                                         // scan-add bitmaps.
-                                        for (int k = 0; k < 0x40; k++)
+                                        for (int i = 0; i < 0x40; i++)
                                         {
-                                            if ((this.bufForData[(k / 8) + 4] & (((int)1) << (k % 8))) == (((int)1) << (k % 8)))
+                                            if ((this.bufForData[(i / 8) + 4] & (((int)1) << (i % 8))) == (((int)1) << (i % 8)))
                                             {
-                                                this.BufForAppData.ChannelInfos[k].ScramSw = 1;
+                                                this.BufForAppData.ChannelInfos[i].ScramSw = 1;
                                             }
                                             else
                                             {
-                                                this.BufForAppData.ChannelInfos[k].ScramSw = 0;
+                                                this.BufForAppData.ChannelInfos[i].ScramSw = 0;
                                             }
                                         }
                                     }
                                     else if (this.eepAddr == 0x348)
                                     {
-                                        for (int l = 0; l < 0x23; l++)
+                                        for (int i = 0; i < 0x23; i++)
                                         {
-                                            if ((this.bufForData[(l / 8) + 4] & (((int)1) << (l % 8))) == (((int)1) << (l % 8)))
+                                            if ((this.bufForData[(i / 8) + 4] & (((int)1) << (i % 8))) == (((int)1) << (i % 8)))
                                             {
-                                                this.BufForAppData.ChannelInfos[l + 0x40].ScramSw = 1;
+                                                this.BufForAppData.ChannelInfos[i + 0x40].ScramSw = 1;
                                             }
                                             else
                                             {
-                                                this.BufForAppData.ChannelInfos[l + 0x40].ScramSw = 0;
+                                                this.BufForAppData.ChannelInfos[i + 0x40].ScramSw = 0;
                                             }
                                         }
                                     }
@@ -487,8 +487,8 @@ namespace SYNOVEX
                                             this.eepAddr = 0x328;
                                         }
                                         this.eepAddr = (ushort)(this.eepAddr + 8);
-                                        buffer[1] = (byte)(this.eepAddr >> 8);
-                                        buffer[2] = (byte)this.eepAddr;
+                                        request[1] = (byte)(this.eepAddr >> 8);
+                                        request[2] = (byte)this.eepAddr;
                                         this.state = STATE.ReadStep1;
                                     }
                                     else
@@ -527,10 +527,10 @@ namespace SYNOVEX
         /// </summary>
         private void GetFreqImf_HexToStr(byte[] dat)
         {
-            byte[] num = new byte[] { dat[4], dat[5], dat[6], dat[7] };
-            byte[] numArray2 = new byte[] { dat[8], dat[9], dat[10], dat[11] };
-            this.BufForAppData.ChannelInfos[this.numOfChannel].RxFreq = this.CaculateFreq_HexToStr(num);
-            this.BufForAppData.ChannelInfos[this.numOfChannel].TxFreq = this.CaculateFreq_HexToStr(numArray2);
+            byte[] rxFreq = new byte[] { dat[4], dat[5], dat[6], dat[7] };
+            byte[] txFreq = new byte[] { dat[8], dat[9], dat[10], dat[11] };
+            this.BufForAppData.ChannelInfos[this.numOfChannel].RxFreq = this.CaculateFreq_HexToStr(rxFreq);
+            this.BufForAppData.ChannelInfos[this.numOfChannel].TxFreq = this.CaculateFreq_HexToStr(txFreq);
         }
 
         /// <summary>
@@ -540,18 +540,18 @@ namespace SYNOVEX
         /// </summary>
         private string CaculateFreq_HexToStr(byte[] dat)
         {
-            int num = 0;
+            int value = 0;
             if (dat[0] != 0xff)
             {
                 for (int i = 0; i < 4; i++)
                 {
                     dat[i] = (byte)(((((dat[i] >> 4) & 15) * 10) + (dat[i] & 15)));
                 }
-                for (int j = 3; j >= 0; j--)
+                for (int i = 3; i >= 0; i--)
                 {
-                    num = (num * 100) + dat[j];
+                    value = (value * 100) + dat[i];
                 }
-                return num.ToString().Insert(3, ".");
+                return value.ToString().Insert(3, ".");
             }
             return null;
         }
@@ -562,16 +562,16 @@ namespace SYNOVEX
         /// </summary>
         private string CaculateCTCSS_HexToStr(byte[] dat)
         {
-            ushort num = 0;
+            ushort tenths = 0;
             if ((dat[1] != 0xff) && (dat[0] != 0xff))
             {
-                num = dat[1];
-                num = (ushort)((num << 8) + dat[0]);
-                if (num >= 0x3e8)
+                tenths = dat[1];
+                tenths = (ushort)((tenths << 8) + dat[0]);
+                if (tenths >= 0x3e8)
                 {
-                    return num.ToString().Insert(3, ".");
+                    return tenths.ToString().Insert(3, ".");
                 }
-                return num.ToString().Insert(2, ".");
+                return tenths.ToString().Insert(2, ".");
             }
             return "OFF";
         }
@@ -583,21 +583,21 @@ namespace SYNOVEX
         /// </summary>
         private string CaculateCDCSS_HexToStr(byte[] dat)
         {
-            int num3 = 0;
+            int code = 0;
             string str = "";
-            bool flag = false;
-            int num4 = 0;
+            bool inverted = false;
+            int octalDigits = 0;
             if ((dat[1] != 0xff) && (dat[0] != 0xff))
             {
                 if ((dat[1] & 0x80) == 0x80)
                 {
-                    flag = true;
+                    inverted = true;
                 }
-                num3 = dat[1] & 0x1f;
-                num3 = num3 << 8;
-                num3 += dat[0];
-                num4 = (((((num3 & 0x1c0) >> 6) * 100) + (((num3 & 0x38) >> 3) * 10)) + (num3 & 7));
-                str = num4.ToString();
+                code = dat[1] & 0x1f;
+                code = code << 8;
+                code += dat[0];
+                octalDigits = (((((code & 0x1c0) >> 6) * 100) + (((code & 0x38) >> 3) * 10)) + (code & 7));
+                str = octalDigits.ToString();
                 if (str.Length == 2)
                 {
                     str = "D0" + str;
@@ -606,7 +606,7 @@ namespace SYNOVEX
                 {
                     str = "D" + str;
                 }
-                if (flag)
+                if (inverted)
                 {
                     return (str + "I");
                 }
@@ -634,12 +634,12 @@ namespace SYNOVEX
         /// </summary>
         private bool WriteCHData()
         {
-            // Template frame whose data bytes default to 0xFF. buffer3 is refilled from it after
+            // Template frame whose data bytes default to 0xFF. The frame is refilled from it after
             // each acknowledged block.
-            byte[] buffer = new byte[] { 
+            byte[] template = new byte[] { 
                 0x57, 0, 0, 8, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff
              };
-            byte[] buffer3 = new byte[] { 
+            byte[] frame = new byte[] { 
                 0x57, 0, 0, 8, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff
              };
             this.SetFunData_StrToHex(this.BufForAppData);
@@ -664,9 +664,9 @@ namespace SYNOVEX
                                     if ((this.BufForAppData.ChannelInfos[this.numOfChannel].RxFreq != null) && (this.BufForAppData.ChannelInfos[this.numOfChannel].RxFreq != ""))
                                     {
                                         this.SetChannelCFG_StrToHex(this.BufForAppData.ChannelInfos[this.numOfChannel], data);
-                                        for (int j = 0; j < 8; j++)
+                                        for (int i = 0; i < 8; i++)
                                         {
-                                            buffer3[j + 4] = data[j];
+                                            frame[i + 4] = data[i];
                                         }
                                     }
                                     this.numOfChannel++;
@@ -675,13 +675,13 @@ namespace SYNOVEX
                                 {
                                     // Frequency block for numOfChannel. An empty RxFreq sends
                                     // eight 0xFF bytes.
-                                    byte[] strRxFreqDat = new byte[8];
+                                    byte[] freqData = new byte[8];
                                     string rxFreq = this.BufForAppData.ChannelInfos[this.numOfChannel].RxFreq;
                                     string txFreq = this.BufForAppData.ChannelInfos[this.numOfChannel].TxFreq;
-                                    this.SetFreqImf_StrToHex(rxFreq, txFreq, strRxFreqDat);
+                                    this.SetFreqImf_StrToHex(rxFreq, txFreq, freqData);
                                     for (int i = 0; i < 8; i++)
                                     {
-                                        buffer3[i + 4] = strRxFreqDat[i];
+                                        frame[i + 4] = freqData[i];
                                     }
                                 }
                             }
@@ -689,22 +689,22 @@ namespace SYNOVEX
                             {
                                 // Byte 11 starts from zero so that switches that are off are
                                 // written as 0 bits; the other data bytes stay 0xFF.
-                                buffer3[11] = 0;
-                                buffer3[11] = (byte)(buffer3[11] | ((byte)(this.BufForAppData.SaveMode << 6)));
-                                buffer3[11] = (byte)(buffer3[11] | ((byte)(this.BufForAppData.ScramActivated << 5)));
-                                buffer3[11] = (byte)(buffer3[11] | ((byte)(this.BufForAppData.VoxSwitch << 4)));
-                                buffer3[11] = (byte)(buffer3[11] | ((byte)(this.BufForAppData.Beep << 1)));
-                                buffer3[11] = (byte)(buffer3[11] | ((byte)(this.BufForAppData.VoiceSwitch << 2)));
+                                frame[11] = 0;
+                                frame[11] = (byte)(frame[11] | ((byte)(this.BufForAppData.SaveMode << 6)));
+                                frame[11] = (byte)(frame[11] | ((byte)(this.BufForAppData.ScramActivated << 5)));
+                                frame[11] = (byte)(frame[11] | ((byte)(this.BufForAppData.VoxSwitch << 4)));
+                                frame[11] = (byte)(frame[11] | ((byte)(this.BufForAppData.Beep << 1)));
+                                frame[11] = (byte)(frame[11] | ((byte)(this.BufForAppData.VoiceSwitch << 2)));
                             }
                             else if (this.eepAddr == 0x310)
                             {
-                                buffer3[4] = (byte)this.BufForAppData.Tot;
-                                buffer3[6] = (byte)this.BufForAppData.KeySide1S;
-                                buffer3[8] = (byte)this.BufForAppData.Sql;
+                                frame[4] = (byte)this.BufForAppData.Tot;
+                                frame[6] = (byte)this.BufForAppData.KeySide1S;
+                                frame[8] = (byte)this.BufForAppData.Sql;
                                 // VOX delay goes in the high nibble and the level in the low
                                 // nibble: delay 3, level 5 gives 0x35.
-                                buffer3[9] = (byte)(((ushort)(this.BufForAppData.VoxDelayTime << 4)) | (this.BufForAppData.VoxLv & 15));
-                                buffer3[10] = (byte)(this.BufForAppData.Roger << 5);
+                                frame[9] = (byte)(((ushort)(this.BufForAppData.VoxDelayTime << 4)) | (this.BufForAppData.VoxLv & 15));
+                                frame[10] = (byte)(this.BufForAppData.Roger << 5);
                             }
                             else if (this.eepAddr == 0x320)
                             {
@@ -713,62 +713,62 @@ namespace SYNOVEX
                                 // always ends as 0x59.
                                 Encoding aSCII = Encoding.ASCII;
                                 byte[] bytes = aSCII.GetBytes(this.newPwd);
-                                for (int k = 0; k < bytes.Length; k++)
+                                for (int i = 0; i < bytes.Length; i++)
                                 {
-                                    buffer3[4 + k] = bytes[k];
+                                    frame[4 + i] = bytes[i];
                                 }
-                                buffer3[10] = 0x59;
+                                frame[10] = 0x59;
                             }
                             else if (this.eepAddr == 0x330)
                             {
                                 // Cleared first, because the template's 0xFF would mark every
                                 // channel as on. The bit layout matches the read.
-                                Array.Clear(buffer3, 4, 8);
-                                for (int j = 0; j < 0x40; j++)
+                                Array.Clear(frame, 4, 8);
+                                for (int i = 0; i < 0x40; i++)
                                 {
-                                    if (this.BufForAppData.ChannelInfos[j].ScanAdd == 1)
+                                    if (this.BufForAppData.ChannelInfos[i].ScanAdd == 1)
                                     {
-                                        buffer3[4 + (j / 8)] = (byte)(buffer3[4 + (j / 8)] | ((byte)(((int)1) << (j % 8))));
+                                        frame[4 + (i / 8)] = (byte)(frame[4 + (i / 8)] | ((byte)(((int)1) << (i % 8))));
                                     }
                                 }
                             }
                             else if (this.eepAddr == 0x338)
                             {
-                                Array.Clear(buffer3, 4, 8);
-                                for (int l = 0; l < 0x23; l++)
+                                Array.Clear(frame, 4, 8);
+                                for (int i = 0; i < 0x23; i++)
                                 {
-                                    if (this.BufForAppData.ChannelInfos[l + 0x40].ScanAdd == 1)
+                                    if (this.BufForAppData.ChannelInfos[i + 0x40].ScanAdd == 1)
                                     {
-                                        buffer3[4 + (l / 8)] = (byte)(buffer3[4 + (l / 8)] | ((byte)(((int)1) << (l % 8))));
+                                        frame[4 + (i / 8)] = (byte)(frame[4 + (i / 8)] | ((byte)(((int)1) << (i % 8))));
                                     }
                                 }
                             }
                             else if (this.eepAddr == 0x340)
                             {
-                                Array.Clear(buffer3, 4, 8);
-                                for (int m = 0; m < 0x40; m++)
+                                Array.Clear(frame, 4, 8);
+                                for (int i = 0; i < 0x40; i++)
                                 {
-                                    if (this.BufForAppData.ChannelInfos[m].ScramSw == 1)
+                                    if (this.BufForAppData.ChannelInfos[i].ScramSw == 1)
                                     {
-                                        buffer3[4 + (m / 8)] = (byte)(buffer3[4 + (m / 8)] | ((byte)(((int)1) << (m % 8))));
+                                        frame[4 + (i / 8)] = (byte)(frame[4 + (i / 8)] | ((byte)(((int)1) << (i % 8))));
                                     }
                                 }
                             }
                             else if (this.eepAddr == 0x348)
                             {
-                                Array.Clear(buffer3, 4, 8);
-                                for (int n = 0; n < 0x23; n++)
+                                Array.Clear(frame, 4, 8);
+                                for (int i = 0; i < 0x23; i++)
                                 {
-                                    if (this.BufForAppData.ChannelInfos[n + 0x40].ScramSw == 1)
+                                    if (this.BufForAppData.ChannelInfos[i + 0x40].ScramSw == 1)
                                     {
-                                        buffer3[4 + (n / 8)] = (byte)(buffer3[4 + (n / 8)] | ((byte)(((int)1) << (n % 8))));
+                                        frame[4 + (i / 8)] = (byte)(frame[4 + (i / 8)] | ((byte)(((int)1) << (i % 8))));
                                     }
                                 }
                             }
                             // The address is filled in last, after the data bytes.
-                            buffer3[1] = (byte)(this.eepAddr >> 8);
-                            buffer3[2] = (byte)this.eepAddr;
-                            this.sP.Write(buffer3, 0, buffer3.Length);
+                            frame[1] = (byte)(this.eepAddr >> 8);
+                            frame[2] = (byte)this.eepAddr;
+                            this.sP.Write(frame, 0, frame.Length);
                             this.state = STATE.WriteStep2;
                             this.timer.Start();
                             break;
@@ -796,7 +796,7 @@ namespace SYNOVEX
                                         // not carry into the next one.
                                         for (int i = 0; i < 12; i++)
                                         {
-                                            buffer3[i] = buffer[i];
+                                            frame[i] = template[i];
                                         }
                                         this.timer.Start();
                                     }
@@ -838,21 +838,21 @@ namespace SYNOVEX
         {
             if ((strRxFreqDat != null) && (strRxFreqDat != ""))
             {
-                byte[] numArray = new byte[4];
-                byte[] numArray2 = new byte[4];
-                numArray = this.CaculateFreq_StrToHex(strRxFreqDat);
-                numArray2 = this.CaculateFreq_StrToHex(strTxFreqDat);
+                byte[] rxBcd = new byte[4];
+                byte[] txBcd = new byte[4];
+                rxBcd = this.CaculateFreq_StrToHex(strRxFreqDat);
+                txBcd = this.CaculateFreq_StrToHex(strTxFreqDat);
                 for (int i = 0; i < 4; i++)
                 {
-                    data[i] = numArray[i];
-                    data[i + 4] = numArray2[i];
+                    data[i] = rxBcd[i];
+                    data[i + 4] = txBcd[i];
                 }
             }
             else
             {
-                for (int j = 0; j < 8; j++)
+                for (int i = 0; i < 8; i++)
                 {
-                    data[j] = 0xff;
+                    data[i] = 0xff;
                 }
             }
         }
@@ -865,12 +865,12 @@ namespace SYNOVEX
         private byte[] CaculateFreq_StrToHex(string strDat)
         {
             byte[] buffer = new byte[4];
-            int num2 = int.Parse(strDat.Remove(3, 1));
+            int value = int.Parse(strDat.Remove(3, 1));
             for (int i = 0; i < 4; i++)
             {
-                int num3 = num2 % 100;
-                num2 /= 100;
-                buffer[i] = (byte)((((num3 / 10) & 15) << 4) | (num3 % 10));
+                int pair = value % 100;
+                value /= 100;
+                buffer[i] = (byte)((((pair / 10) & 15) << 4) | (pair % 10));
             }
             return buffer;
         }
@@ -881,18 +881,18 @@ namespace SYNOVEX
         /// </summary>
         private void SetChannelCFG_StrToHex(CHInfoData chData, byte[] data)
         {
-            byte[] numArray = new byte[2];
-            byte[] numArray2 = new byte[2];
-            byte[] numArray3 = new byte[2];
-            numArray = this.CaculateSubaudio_StrToHex(chData.Cts_dcs_decoder);
-            numArray2 = this.CaculateSubaudio_StrToHex(chData.Cts_dcs_encoder);
-            numArray3 = this.CaculateChannelCFG_StrToHex(chData);
-            data[0] = numArray[0];
-            data[1] = numArray[1];
-            data[2] = numArray2[0];
-            data[3] = numArray2[1];
-            data[4] = numArray3[0];
-            data[5] = numArray3[1];
+            byte[] decoder = new byte[2];
+            byte[] encoder = new byte[2];
+            byte[] options = new byte[2];
+            decoder = this.CaculateSubaudio_StrToHex(chData.Cts_dcs_decoder);
+            encoder = this.CaculateSubaudio_StrToHex(chData.Cts_dcs_encoder);
+            options = this.CaculateChannelCFG_StrToHex(chData);
+            data[0] = decoder[0];
+            data[1] = decoder[1];
+            data[2] = encoder[0];
+            data[3] = encoder[1];
+            data[4] = options[0];
+            data[5] = options[1];
         }
 
         /// <summary>
@@ -906,9 +906,9 @@ namespace SYNOVEX
             byte[] buffer = new byte[2];
             if ('D' == strDat[0])
             {
-                ushort num = (ushort)(((((1 * int.Parse(strDat[1] + "")) * 8) + (1 * int.Parse(strDat[2] + ""))) * 8) + (1 * int.Parse(strDat[3] + "")));
-                buffer[1] = (byte)((num & 0xff00) >> 8);
-                buffer[0] = (byte)(num & 0xff);
+                ushort code = (ushort)(((((1 * int.Parse(strDat[1] + "")) * 8) + (1 * int.Parse(strDat[2] + ""))) * 8) + (1 * int.Parse(strDat[3] + "")));
+                buffer[1] = (byte)((code & 0xff00) >> 8);
+                buffer[0] = (byte)(code & 0xff);
                 if ('N' == strDat[4])
                 {
                     buffer[1] = (byte)(buffer[1] | 0x20);
@@ -921,9 +921,9 @@ namespace SYNOVEX
             {
                 int startIndex = strDat.Length - 2;
                 strDat = strDat.Remove(startIndex, 1);
-                ushort num2 = ushort.Parse(strDat);
-                buffer[0] = (byte)(num2 & 0xff);
-                buffer[1] = (byte)((num2 & 0xff00) >> 8);
+                ushort tenths = ushort.Parse(strDat);
+                buffer[0] = (byte)(tenths & 0xff);
+                buffer[1] = (byte)((tenths & 0xff00) >> 8);
                 return buffer;
             }
             buffer[0] = 0xff;
