@@ -193,8 +193,7 @@ namespace SYNOVEX
                                     {
                                         this.bufForData[i] = 0xff;
                                     }
-                                    Encoding aSCII = Encoding.ASCII;
-                                    byte[] bytes = aSCII.GetBytes(this.oldPwd);
+                                    byte[] bytes = Encoding.ASCII.GetBytes(this.oldPwd);
                                     for (int i = 0; i < bytes.Length; i++)
                                     {
                                         this.bufForData[i] = bytes[i];
@@ -405,7 +404,7 @@ namespace SYNOVEX
                                         // the next 35.
                                         for (int i = 0; i < 0x40; i++)
                                         {
-                                            if ((this.bufForData[(i / 8) + 4] & (((int)1) << (i % 8))) == (((int)1) << (i % 8)))
+                                            if ((this.bufForData[(i / 8) + 4] & (1 << (i % 8))) == (1 << (i % 8)))
                                             {
                                                 this.BufForAppData.ChannelInfos[i].ScanAdd = 1;
                                             }
@@ -419,7 +418,7 @@ namespace SYNOVEX
                                     {
                                         for (int i = 0; i < 0x23; i++)
                                         {
-                                            if ((this.bufForData[(i / 8) + 4] & (((int)1) << (i % 8))) == (((int)1) << (i % 8)))
+                                            if ((this.bufForData[(i / 8) + 4] & (1 << (i % 8))) == (1 << (i % 8)))
                                             {
                                                 this.BufForAppData.ChannelInfos[i + 0x40].ScanAdd = 1;
                                             }
@@ -435,7 +434,7 @@ namespace SYNOVEX
                                         // scan-add bitmaps.
                                         for (int i = 0; i < 0x40; i++)
                                         {
-                                            if ((this.bufForData[(i / 8) + 4] & (((int)1) << (i % 8))) == (((int)1) << (i % 8)))
+                                            if ((this.bufForData[(i / 8) + 4] & (1 << (i % 8))) == (1 << (i % 8)))
                                             {
                                                 this.BufForAppData.ChannelInfos[i].ScramSw = 1;
                                             }
@@ -449,7 +448,7 @@ namespace SYNOVEX
                                     {
                                         for (int i = 0; i < 0x23; i++)
                                         {
-                                            if ((this.bufForData[(i / 8) + 4] & (((int)1) << (i % 8))) == (((int)1) << (i % 8)))
+                                            if ((this.bufForData[(i / 8) + 4] & (1 << (i % 8))) == (1 << (i % 8)))
                                             {
                                                 this.BufForAppData.ChannelInfos[i + 0x40].ScramSw = 1;
                                             }
@@ -486,7 +485,7 @@ namespace SYNOVEX
                                         {
                                             this.eepAddr = 0x328;
                                         }
-                                        this.eepAddr = (ushort)(this.eepAddr + 8);
+                                        this.eepAddr += 8;
                                         request[1] = (byte)(this.eepAddr >> 8);
                                         request[2] = (byte)this.eepAddr;
                                         this.state = STATE.ReadStep1;
@@ -690,11 +689,11 @@ namespace SYNOVEX
                                 // Byte 11 starts from zero so that switches that are off are
                                 // written as 0 bits; the other data bytes stay 0xFF.
                                 frame[11] = 0;
-                                frame[11] = (byte)(frame[11] | ((byte)(this.BufForAppData.SaveMode << 6)));
-                                frame[11] = (byte)(frame[11] | ((byte)(this.BufForAppData.ScramActivated << 5)));
-                                frame[11] = (byte)(frame[11] | ((byte)(this.BufForAppData.VoxSwitch << 4)));
-                                frame[11] = (byte)(frame[11] | ((byte)(this.BufForAppData.Beep << 1)));
-                                frame[11] = (byte)(frame[11] | ((byte)(this.BufForAppData.VoiceSwitch << 2)));
+                                frame[11] = (byte)(frame[11] | (this.BufForAppData.SaveMode << 6));
+                                frame[11] = (byte)(frame[11] | (this.BufForAppData.ScramActivated << 5));
+                                frame[11] = (byte)(frame[11] | (this.BufForAppData.VoxSwitch << 4));
+                                frame[11] = (byte)(frame[11] | (this.BufForAppData.Beep << 1));
+                                frame[11] = (byte)(frame[11] | (this.BufForAppData.VoiceSwitch << 2));
                             }
                             else if (this.eepAddr == 0x310)
                             {
@@ -703,7 +702,7 @@ namespace SYNOVEX
                                 frame[8] = (byte)this.BufForAppData.Sql;
                                 // VOX delay goes in the high nibble and the level in the low
                                 // nibble: delay 3, level 5 gives 0x35.
-                                frame[9] = (byte)(((ushort)(this.BufForAppData.VoxDelayTime << 4)) | (this.BufForAppData.VoxLv & 15));
+                                frame[9] = (byte)((this.BufForAppData.VoxDelayTime << 4) | (this.BufForAppData.VoxLv & 15));
                                 frame[10] = (byte)(this.BufForAppData.Roger << 5);
                             }
                             else if (this.eepAddr == 0x320)
@@ -711,8 +710,7 @@ namespace SYNOVEX
                                 // Only reached when modifyPwd is set. Up to six characters fit in
                                 // bytes 4–9 and unused bytes keep 0xFF. Byte 10 is set last, so it
                                 // always ends as 0x59.
-                                Encoding aSCII = Encoding.ASCII;
-                                byte[] bytes = aSCII.GetBytes(this.newPwd);
+                                byte[] bytes = Encoding.ASCII.GetBytes(this.newPwd);
                                 for (int i = 0; i < bytes.Length; i++)
                                 {
                                     frame[4 + i] = bytes[i];
@@ -728,7 +726,7 @@ namespace SYNOVEX
                                 {
                                     if (this.BufForAppData.ChannelInfos[i].ScanAdd == 1)
                                     {
-                                        frame[4 + (i / 8)] = (byte)(frame[4 + (i / 8)] | ((byte)(((int)1) << (i % 8))));
+                                        frame[4 + (i / 8)] = (byte)(frame[4 + (i / 8)] | (1 << (i % 8)));
                                     }
                                 }
                             }
@@ -739,7 +737,7 @@ namespace SYNOVEX
                                 {
                                     if (this.BufForAppData.ChannelInfos[i + 0x40].ScanAdd == 1)
                                     {
-                                        frame[4 + (i / 8)] = (byte)(frame[4 + (i / 8)] | ((byte)(((int)1) << (i % 8))));
+                                        frame[4 + (i / 8)] = (byte)(frame[4 + (i / 8)] | (1 << (i % 8)));
                                     }
                                 }
                             }
@@ -750,7 +748,7 @@ namespace SYNOVEX
                                 {
                                     if (this.BufForAppData.ChannelInfos[i].ScramSw == 1)
                                     {
-                                        frame[4 + (i / 8)] = (byte)(frame[4 + (i / 8)] | ((byte)(((int)1) << (i % 8))));
+                                        frame[4 + (i / 8)] = (byte)(frame[4 + (i / 8)] | (1 << (i % 8)));
                                     }
                                 }
                             }
@@ -761,7 +759,7 @@ namespace SYNOVEX
                                 {
                                     if (this.BufForAppData.ChannelInfos[i + 0x40].ScramSw == 1)
                                     {
-                                        frame[4 + (i / 8)] = (byte)(frame[4 + (i / 8)] | ((byte)(((int)1) << (i % 8))));
+                                        frame[4 + (i / 8)] = (byte)(frame[4 + (i / 8)] | (1 << (i % 8)));
                                     }
                                 }
                             }
@@ -790,7 +788,7 @@ namespace SYNOVEX
                                         {
                                             this.eepAddr = 0x328;
                                         }
-                                        this.eepAddr = (ushort)(this.eepAddr + 8);
+                                        this.eepAddr += 8;
                                         this.state = STATE.WriteStep1;
                                         // Refill from the template so data from this block does
                                         // not carry into the next one.
@@ -838,10 +836,8 @@ namespace SYNOVEX
         {
             if ((strRxFreqDat != null) && (strRxFreqDat != ""))
             {
-                byte[] rxBcd = new byte[4];
-                byte[] txBcd = new byte[4];
-                rxBcd = this.CaculateFreq_StrToHex(strRxFreqDat);
-                txBcd = this.CaculateFreq_StrToHex(strTxFreqDat);
+                byte[] rxBcd = this.CaculateFreq_StrToHex(strRxFreqDat);
+                byte[] txBcd = this.CaculateFreq_StrToHex(strTxFreqDat);
                 for (int i = 0; i < 4; i++)
                 {
                     data[i] = rxBcd[i];
@@ -881,12 +877,9 @@ namespace SYNOVEX
         /// </summary>
         private void SetChannelCFG_StrToHex(CHInfoData chData, byte[] data)
         {
-            byte[] decoder = new byte[2];
-            byte[] encoder = new byte[2];
-            byte[] options = new byte[2];
-            decoder = this.CaculateSubaudio_StrToHex(chData.Cts_dcs_decoder);
-            encoder = this.CaculateSubaudio_StrToHex(chData.Cts_dcs_encoder);
-            options = this.CaculateChannelCFG_StrToHex(chData);
+            byte[] decoder = this.CaculateSubaudio_StrToHex(chData.Cts_dcs_decoder);
+            byte[] encoder = this.CaculateSubaudio_StrToHex(chData.Cts_dcs_encoder);
+            byte[] options = this.CaculateChannelCFG_StrToHex(chData);
             data[0] = decoder[0];
             data[1] = decoder[1];
             data[2] = encoder[0];
@@ -906,7 +899,7 @@ namespace SYNOVEX
             byte[] buffer = new byte[2];
             if ('D' == strDat[0])
             {
-                ushort code = (ushort)(((((1 * int.Parse(strDat[1] + "")) * 8) + (1 * int.Parse(strDat[2] + ""))) * 8) + (1 * int.Parse(strDat[3] + "")));
+                ushort code = (ushort)((((int.Parse(strDat[1] + "") * 8) + int.Parse(strDat[2] + "")) * 8) + int.Parse(strDat[3] + ""));
                 buffer[1] = (byte)((code & 0xff00) >> 8);
                 buffer[0] = (byte)(code & 0xff);
                 if ('N' == strDat[4])
@@ -939,13 +932,13 @@ namespace SYNOVEX
         {
             byte[] buffer = new byte[2];
             buffer[0] = 0;
-            buffer[0] = (byte)(buffer[0] | ((byte)((chData.Compand << 6) & 0x40)));
-            buffer[0] = (byte)(buffer[0] | ((byte)((chData.BusyLock << 4) & 0x30)));
-            buffer[0] = (byte)(buffer[0] | ((byte)(chData.Scram & 7)));
+            buffer[0] = (byte)(buffer[0] | ((chData.Compand << 6) & 0x40));
+            buffer[0] = (byte)(buffer[0] | ((chData.BusyLock << 4) & 0x30));
+            buffer[0] = (byte)(buffer[0] | (chData.Scram & 7));
             buffer[1] = 0;
-            buffer[1] = (byte)(buffer[1] | ((byte)((chData.BandWide << 2) & 4)));
-            buffer[1] = (byte)(buffer[1] | ((byte)((chData.Fhss << 3) & 8)));
-            buffer[1] = (byte)(buffer[1] | ((byte)(chData.TxPower & 1)));
+            buffer[1] = (byte)(buffer[1] | ((chData.BandWide << 2) & 4));
+            buffer[1] = (byte)(buffer[1] | ((chData.Fhss << 3) & 8));
+            buffer[1] = (byte)(buffer[1] | (chData.TxPower & 1));
             return buffer;
         }
 
@@ -955,11 +948,11 @@ namespace SYNOVEX
         /// </summary>
         private void Timer_Elapsed(object sender, ElapsedEventArgs e)
         {
-            this.timeForRetry = (byte)(this.timeForRetry - 1);
+            this.timeForRetry--;
             if (this.timeForRetry == 0)
             {
                 this.flagRetry = true;
-                this.timesOfRetry = (byte)(this.timesOfRetry + 1);
+                this.timesOfRetry++;
             }
         }
 
