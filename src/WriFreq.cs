@@ -17,7 +17,7 @@ namespace SYNOVEX
         private Timer timer;
 
         private byte[] hSTable1 = new byte[] { 
-            0x2e, 80, 0x72, 0x6f, 0x67, 0x72, 0x61, 0x6d
+            0x2e, 0x50, 0x72, 0x6f, 0x67, 0x72, 0x61, 0x6d
          };
 
         private byte[] hSTable2 = new byte[] { 0x53, 0x48, 0x58, 0x2d, 0x33, 0x35, 0x31, 0x30 };
@@ -298,7 +298,7 @@ namespace SYNOVEX
                                     // in the block with address bit 3 clear, tones and options in
                                     // the next block with bit 3 set. Example: 0x20 and 0x28 both
                                     // belong to channel index 1.
-                                    if ((this.eepAddr >= 16) && (this.eepAddr <= 0x290))
+                                    if ((this.eepAddr >= 0x10) && (this.eepAddr <= 0x290))
                                     {
                                         if ((this.bufForData[2] & 8) == 8)
                                         {
@@ -384,7 +384,7 @@ namespace SYNOVEX
                                         }
                                         // Byte 9 holds the VOX delay in the high nibble and the
                                         // level in the low nibble. 0x35 gives delay 3, level 5.
-                                        this.BufForAppData.VoxDelayTime = (this.bufForData[9] & 240) >> 4;
+                                        this.BufForAppData.VoxDelayTime = (this.bufForData[9] & 0xf0) >> 4;
                                         if (this.BufForAppData.VoxDelayTime > 5)
                                         {
                                             this.BufForAppData.VoxDelayTime = 5;
@@ -566,7 +566,7 @@ namespace SYNOVEX
             {
                 tenths = dat[1];
                 tenths = (ushort)((tenths << 8) + dat[0]);
-                if (tenths >= 0x3e8)
+                if (tenths >= 1000)
                 {
                     return tenths.ToString().Insert(3, ".");
                 }
@@ -652,7 +652,7 @@ namespace SYNOVEX
                             this.timer.Stop();
                             this.timesOfRetry = 0;
                             this.timeForRetry = 20;
-                            if ((this.eepAddr >= 16) && (this.eepAddr <= 0x290))
+                            if ((this.eepAddr >= 0x10) && (this.eepAddr <= 0x290))
                             {
                                 // Options block. A channel with no RxFreq keeps the template's
                                 // 0xFF bytes. numOfChannel advances here either way, keeping the
